@@ -69,7 +69,7 @@ namespace Patcher
 
         private void ShowCloseButton(string caption)
         {
-            btnEnd.Invoke((Action)(() =>
+            Invoke((Action)(() =>
             {
                 btnEnd.Text = caption;
                 btnEnd.Visible = true;
