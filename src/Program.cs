@@ -123,7 +123,7 @@ namespace Patcher
             try
             {
                 // GetProcessById throws when no process has the ID, so the catch means "gone".
-                return Process.GetProcessById(id) != null;
+                return !Process.GetProcessById(id).HasExited;
             }
             catch
             {

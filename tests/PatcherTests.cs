@@ -48,6 +48,62 @@ namespace Patcher.Tests
             }
         }
 
+        [Fact]
+        public void PatchesAndStartsClient()
+        {
+            var update = Path.Combine(_Root, "update");
+            var client = Path.Combine(_Root, "client");
+            Directory.CreateDirectory(Path.Combine(update, "data"));
+            Directory.CreateDirectory(Path.Combine(client, "old"));
+            File.WriteAllText(Path.Combine(update, "data", "level.dat"), "new level");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/CommunityClient.exe"), Path.Combine(update, "CommunityClient.exe"));
+            File.WriteAllText(Path.Combine(client, "old.txt"), "old");
+            File.WriteAllText(Path.Combine(client, "old", "x.txt"), "old");
+            var clientProcess = Process.Start("sleep", "1");
+
+            var run = new PatcherRun(clientProcess.Id.ToString(), update, client);
+            Assert.True(clientProcess.HasExited);
+            Assert.Contains("Patch complete.", run.Log);
+            Assert.Equal("Start", run.Caption);
+            Assert.Equal(Tree(update), Tree(client));
+            foreach (var file in Directory.GetFiles(update, "*", SearchOption.AllDirectories))
+            {
+                Assert.Contains($"  {file}\r\n", run.Log);
+                Assert.Equal(File.ReadAllText(file), File.ReadAllText(file.Replace(update, client)));
+            }
+
+            run.Click();
+            var record = Path.Combine(client, "started.log");
+            for (var i = 0; i < 100 && !File.Exists(record); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(File.Exists(record));
+        }
+
+        [Fact]
+        public void FailedCopyStartsNothing()
+        {
+            var client = Path.Combine(_Root, "client");
+            var update = Path.Combine(client, "update");
+            Directory.CreateDirectory(update);
+            var clientProcess = Process.Start("true");
+            clientProcess.WaitForExit();
+
+            var run = new PatcherRun(clientProcess.Id.ToString(), update, client);
+            Assert.Contains("Error: Error patching: ", run.Log);
+            Assert.Contains("Patching failed.", run.Log);
+            Assert.Equal("Close", run.Caption);
+            run.Click();
+            Assert.Empty(Directory.GetFileSystemEntries(client));
+        }
+
+        private static string[] Tree(string folder)
+        {
+            return Directory.GetFileSystemEntries(folder, "*", SearchOption.AllDirectories)
+                .Select(path => path.Substring(folder.Length)).OrderBy(path => path).ToArray();
+        }
+
         private class PatcherRun
         {
             private readonly Thread _Thread;
