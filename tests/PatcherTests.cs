@@ -108,7 +108,7 @@ namespace Patcher.Tests
         {
             private readonly Thread _Thread;
             private readonly FormPatcher _Form;
-            private readonly Control _Button;
+            private readonly Button _Button;
             private Exception _Error;
 
             public string Log { get; }
@@ -136,7 +136,7 @@ namespace Patcher.Tests
                     _Form = Application.OpenForms.OfType<FormPatcher>().FirstOrDefault();
                 }
                 Assert.NotNull(_Form);
-                _Button = _Form.Controls["btnEnd"];
+                _Button = (Button)_Form.Controls["btnEnd"];
                 for (var i = 0; i < 300 && !OnWindowThread(() => _Button.Visible); i++)
                 {
                     Thread.Sleep(100);
@@ -150,7 +150,7 @@ namespace Patcher.Tests
 
             public void Click()
             {
-                _Form.BeginInvoke((MethodInvoker)(() => ((Button)_Button).PerformClick()));
+                _Form.BeginInvoke((MethodInvoker)(() => _Button.PerformClick()));
                 Assert.True(_Thread.Join(30000), "Main did not return after the click.");
                 Assert.Null(_Error);
             }
