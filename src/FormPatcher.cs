@@ -55,7 +55,7 @@ namespace Patcher
         private void AddLineToStatus(string line)
         {
             // The separator goes only between lines, so the log never starts with a blank line.
-            if (txtStatus.Text.Length > 0)
+            if ((int)txtStatus.Invoke((Func<int>)(() => txtStatus.Text.Length)) > 0)
             {
                 txtStatus.Invoke((Action)(() => { txtStatus.AppendText("\r\n" + line); }));
             }
