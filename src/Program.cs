@@ -178,14 +178,14 @@ namespace Patcher
             // folders are recreated too.
             foreach (var dirPath in Directory.GetDirectories(pathSource, "*", SearchOption.AllDirectories))
             {
-                Directory.CreateDirectory(dirPath.Replace(pathSource, pathDestination));
+                Directory.CreateDirectory(pathDestination + dirPath.Substring(pathSource.Length));
             }
 
             // Copy files to directories in destination (overwriting if existing)
             printLine("   ...Files...");
             foreach (var newPath in Directory.GetFiles(pathSource, "*.*", SearchOption.AllDirectories))
             {
-                File.Copy(newPath, newPath.Replace(pathSource, pathDestination), true);
+                File.Copy(newPath, pathDestination + newPath.Substring(pathSource.Length), true);
                 printLine($"  {newPath}");
             }
 

@@ -55,20 +55,24 @@ namespace Patcher.Tests
             var client = Path.Combine(_Root, "client");
             Directory.CreateDirectory(Path.Combine(update, "data"));
             Directory.CreateDirectory(Path.Combine(client, "old"));
-            File.WriteAllText(Path.Combine(update, "data", "level.dat"), "new level");
+            File.WriteAllText(Path.Combine(update, "data", "update.dat"), "new level");
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/CommunityClient.exe"), Path.Combine(update, "CommunityClient.exe"));
             File.WriteAllText(Path.Combine(client, "old.txt"), "old");
             File.WriteAllText(Path.Combine(client, "old", "x.txt"), "old");
             var clientProcess = Process.Start("sleep", "1");
 
-            var run = new PatcherRun(clientProcess.Id.ToString(), update, client);
+            // The update folder is given relative to the working folder, and its name recurs in a file's.
+            var workingFolder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = _Root;
+            var run = new PatcherRun(clientProcess.Id.ToString(), "update", client);
+            Environment.CurrentDirectory = workingFolder;
             Assert.True(clientProcess.HasExited);
             Assert.Contains("Patch complete.", run.Log);
             Assert.Equal("Start", run.Caption);
             Assert.Equal(Tree(update), Tree(client));
             foreach (var file in Directory.GetFiles(update, "*", SearchOption.AllDirectories))
             {
-                Assert.Contains($"  {file}\r\n", run.Log);
+                Assert.Contains($"  {file.Substring(_Root.Length + 1)}\r\n", run.Log);
                 Assert.Equal(File.ReadAllText(file), File.ReadAllText(file.Replace(update, client)));
             }
 
